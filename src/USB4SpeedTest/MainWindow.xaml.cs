@@ -304,6 +304,7 @@ namespace USB4SpeedTest
         public MainWindow()
         {
             InitializeComponent();
+            Closed += (sender, e) => ((MainWindowViewModel)DataContext).USB4Reader.Shutdown();
         }
     }
 }
