@@ -132,6 +132,7 @@ namespace USB4SpeedTest
             catch (Exception e)
             {
                 Status = $"Failed to configure USB4: {e.Message}";
+                IsTestRunning = false;
                 return;
             }
         }
@@ -197,6 +198,7 @@ namespace USB4SpeedTest
                         bRetStatus = mUSB4.GetFIFOBufferCount(out uiValuesInBufferInBytes);
                     }
                 }
+                if (count == 0) throw new InvalidOperationException("No data in the FIFO buffer.");
                 AverageSpeed = cummulative / count;
                 // Elapsed time comes from the field stopwatch, not the local one that timed only
                 // ReadFIFOBuffer.

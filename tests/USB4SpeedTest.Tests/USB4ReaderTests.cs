@@ -53,13 +53,14 @@ namespace USB4SpeedTest.Tests
         }
 
         [Fact]
-        public void Go_BeforeInitialize_ReportsTheConfigurationFailure()
+        public void Go_BeforeInitialize_ReportsTheConfigurationFailureAndEndsTheRun()
         {
             var reader = new USB4Reader();
 
             reader.Go();
 
             Assert.StartsWith("Failed to configure USB4:", reader.Status);
+            Assert.False(reader.IsTestRunning);
         }
     }
 }
