@@ -175,26 +175,26 @@ namespace USB4SpeedTest
         {
             get
             {
-                return mTester;
+                return mUSB4Reader;
             }
             set
             {
-                if (mTester != value)
+                if (mUSB4Reader != value)
                 {
                     // Unsubscribes the old reader so only the current one drives this view model.
-                    if (mTester != null) mTester.PropertyChanged -= USB4Reader_PropertyChanged;
-                    mTester = value;
-                    if (mTester != null)
+                    if (mUSB4Reader != null) mUSB4Reader.PropertyChanged -= USB4Reader_PropertyChanged;
+                    mUSB4Reader = value;
+                    if (mUSB4Reader != null)
                     {
-                        mTester.PropertyChanged += USB4Reader_PropertyChanged;
+                        mUSB4Reader.PropertyChanged += USB4Reader_PropertyChanged;
                         // Copied at attach because no change event arrives for a status set before
                         // subscribing.
-                        Status = mTester.Status;
+                        Status = mUSB4Reader.Status;
                     }
                 }
             }
         }
-        private USB4Reader mTester;
+        private USB4Reader mUSB4Reader;
 
 
         protected CommandContainer Commands
