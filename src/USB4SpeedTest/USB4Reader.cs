@@ -143,7 +143,7 @@ namespace USB4SpeedTest
         /// The arrays below must hold at least SAMPLES_TO_COLLECT entries, since that many values
         /// are requested from ReadFIFOBuffer.
         /// </summary>
-        static int NumOfSamples = 500000;
+        static int NumOfSamples = SAMPLES_TO_COLLECT;
         private uint[] uiTimeStampArray = new uint[NumOfSamples];
         private uint[] uiCount0Array = new uint[NumOfSamples];
         private uint[] uiCount1Array = new uint[NumOfSamples];
