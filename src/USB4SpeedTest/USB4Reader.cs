@@ -172,7 +172,7 @@ namespace USB4SpeedTest
                 Stopwatch stopwatch = new Stopwatch();
       
                 uint count = 0;
-                double cummulative = 0;
+                double cumulative = 0;
 
                 bRetStatus = mUSB4.GetFIFOBufferCount(out uiValuesInBufferInBytes);
                 // A single read, made only when the count query succeeds and reports a non-zero
@@ -193,13 +193,13 @@ namespace USB4SpeedTest
                         // × 40 / 0.5 / 1e6 = 40 MB/s.
                         Speed = (iValuesRead * 40) / stopwatch.Elapsed.TotalSeconds / 1e6;
                         count++;
-                        cummulative += Speed;
+                        cumulative += Speed;
 
                         bRetStatus = mUSB4.GetFIFOBufferCount(out uiValuesInBufferInBytes);
                     }
                 }
                 if (count == 0) throw new InvalidOperationException("No data in the FIFO buffer.");
-                AverageSpeed = cummulative / count;
+                AverageSpeed = cumulative / count;
                 // Elapsed time comes from the field stopwatch, not the local one that timed only
                 // ReadFIFOBuffer.
                 Status = $"USB4 FIFO read speed: {AverageSpeed.ToString("F2")} Megabytes/sec. Elapsed Time: {this.stopwatch.ElapsedMilliseconds} milliseconds";
